@@ -22,7 +22,9 @@ namespace nsWF2Nimbus.Tests
 				run.Stop();
 
 				Assert.Contains(sMessage, run.Output);
+				// No scan: none sent, and no connection tried
 				Assert.DoesNotContain("Alarm to Nimbus", run.Output);
+				Assert.DoesNotContain("SQL Export", run.Output);
 			}
 		}
 
