@@ -52,18 +52,23 @@ namespace nsWF2Nimbus
 
 			// Write to file
 
-			try
+			// The worker and the service's own thread write at once; without the lock one of two
+			// lines written together is lost to the other's open file
+			lock (this)
 			{
-				StreamWriter sw = File.AppendText(sFilePath);
-				// An empty format writes a separator line; callers use Write("") to mark the end
-				// of a run.
-				if (sFormat.Length == 0)
-					sw.WriteLine("------------------------------------------------------------------------------------------------------------------------");
-				else
-					sw.WriteLine(sText);
-				sw.Close();
-			}					
-			catch{}
+				try
+				{
+					StreamWriter sw = File.AppendText(sFilePath);
+					// An empty format writes a separator line; callers use Write("") to mark the end
+					// of a run.
+					if (sFormat.Length == 0)
+						sw.WriteLine("------------------------------------------------------------------------------------------------------------------------");
+					else
+						sw.WriteLine(sText);
+					sw.Close();
+				}					
+				catch{}
+			}
 
 
 
