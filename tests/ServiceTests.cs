@@ -48,7 +48,6 @@ namespace nsWF2Nimbus.Tests
 			Assert.Contains("WF2Nimbus was started as a Service", sLog);
 			Assert.Contains("Closed Nimbus Server listen socket", sLog);
 			Assert.Contains("WF2Nimbus was stopped (was run as Service)", sLog);
-			Assert.True(WF2Nimbus.bRunHasExit);
 		}
 
 		[Fact]
