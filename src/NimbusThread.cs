@@ -12,7 +12,7 @@ namespace nsWF2Nimbus
 	{
 
 		/// <summary>
-		/// Not referenced; frames are read byte by byte without a size limit.
+		/// Longest frame read; a longer one is cut there and the rest comes as the next frame.
 		/// </summary>
 		public const int MAX_PACKET_SIZE = 16384;	
 
@@ -54,11 +54,13 @@ namespace nsWF2Nimbus
 						Array.Copy(bData, 0, bDataOut, 0, iLen);
 						return bDataOut;
 					}
+					if (bData.Length >= MAX_PACKET_SIZE)
+						break;
 					iData = sInput.ReadByte();
 				}
 				
 				// A final frame with no delimiter is returned as is, so data cut off by a
-				// disconnect still comes through.
+				// disconnect or at MAX_PACKET_SIZE still comes through.
 				return sMemory.ToArray();
 
 			}

@@ -66,6 +66,11 @@ namespace nsWF2Nimbus.Tests
 			Assert.Equal("two", Encoding.ASCII.GetString(NimbusThread.Framer.NextToken(sInput, bDelimiter)));
 			Assert.Equal("thr", Encoding.ASCII.GetString(NimbusThread.Framer.NextToken(sInput, bDelimiter)));
 			Assert.Null(NimbusThread.Framer.NextToken(sInput, bDelimiter));
+
+			// A line longer than MAX_PACKET_SIZE is cut there
+			MemoryStream sLong = new MemoryStream(new byte[NimbusThread.MAX_PACKET_SIZE + 10]);
+			Assert.Equal(NimbusThread.MAX_PACKET_SIZE, NimbusThread.Framer.NextToken(sLong, bDelimiter).Length);
+			Assert.Equal(10, NimbusThread.Framer.NextToken(sLong, bDelimiter).Length);
 		}
 	}
 }
