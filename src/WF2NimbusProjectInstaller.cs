@@ -178,9 +178,7 @@ namespace nsWF2Nimbus
 
 		public override void Uninstall(System.Collections.IDictionary stateServer)
 		{
-			// Runs after base.Uninstall, so the service key may already be gone; RegID would then
-			// be null and DeleteSubKeyTree would throw.
-			base.Uninstall(stateServer); 
+			// Runs before base.Uninstall, which deletes the service and with it its registry key.
 			RegistryKey RegT = Registry.LocalMachine.OpenSubKey("System");
 			RegistryKey RegCCT = RegT.OpenSubKey("CurrentControlSet");
 			RegistryKey RegS = RegCCT.OpenSubKey("Services");
@@ -197,6 +195,7 @@ namespace nsWF2Nimbus
 			RegS.Close();
 			RegCCT.Close();
 			RegT.Close();
+			base.Uninstall(stateServer);
 
 		}
 
