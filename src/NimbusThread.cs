@@ -47,7 +47,7 @@ namespace nsWF2Nimbus
 					// Copies the whole buffer for every byte read, so cost grows with the square
 					// of the frame length.
 					byte[] bData = sMemory.ToArray();
-					if (EndsWidth(bData, bDelimiter))
+					if (EndsWith(bData, bDelimiter))
 					{
 						int iLen = bData.Length - bDelimiter.Length;
 						byte[] bDataOut = new byte[iLen];
@@ -65,7 +65,7 @@ namespace nsWF2Nimbus
 
 			}
 
-			private static bool EndsWidth(byte[] bValue, byte[] bSuffix)
+			private static bool EndsWith(byte[] bValue, byte[] bSuffix)
 			{
 				if (bValue.Length < bSuffix.Length)
 					return false;
