@@ -56,7 +56,7 @@ namespace nsWF2Nimbus
 		public static string sSQLConnectionString = "";
 		public static string sGenericFile		= "";
 		/// <summary>
-		/// Column names read into AlarmObject.T, in this order: tag, group, type, URL, description,
+		/// Column names read into AlarmObject.Fields, in this order: tag, group, type, URL, description,
 		/// priority.
 		/// </summary>
 		public static string[] sField			= new string[6];
@@ -342,7 +342,7 @@ namespace nsWF2Nimbus
 								// We found it
 								// Alarm comment from NIMBUS: If returned, value TA:NNN100D[Status Text]|57 
 
-								if (AO.T[0].CompareTo(sAlarmTag) == 0)
+								if (AO.Fields[0].CompareTo(sAlarmTag) == 0)
 								{
 
 									// An acknowledgement is reported only once, on the first scan
@@ -546,18 +546,18 @@ namespace nsWF2Nimbus
 				// tagged X gives "1|||X|...".
 				sMessage = String.Format("{0}|||{1}|{2}|{3}|{4}|{5}|{6}",
 											  Alarm.Status, 
-											  Alarm.T[0],
-											  Alarm.T[1],
-											  Alarm.T[2],
-											  Alarm.T[3],
-											  Alarm.T[4],
-											  Alarm.T[5]);
+											  Alarm.Fields[0],
+											  Alarm.Fields[1],
+											  Alarm.Fields[2],
+											  Alarm.Fields[3],
+											  Alarm.Fields[4],
+											  Alarm.Fields[5]);
 
 				Console.WriteLine("Alarm to Nimbus: {0}", sMessage);
 			}
 			catch(Exception Ex)
 			{
-				SysLog.Write("Failed to create Nimbus message, Tag: {0}, Status: {1}, Error: {2}", Alarm.T[0], Alarm.Status, Ex.Message);
+				SysLog.Write("Failed to create Nimbus message, Tag: {0}, Status: {1}, Error: {2}", Alarm.Fields[0], Alarm.Status, Ex.Message);
 				return;
 			} 
 			
@@ -579,11 +579,11 @@ namespace nsWF2Nimbus
 						netstream.Write(Out, 0, Out.Length);
 
 						
-						SysLog.Write("Sent message to Nimbus using TCP, Tag: {0}, Status: {1}", Alarm.T[0], Alarm.Status);
+						SysLog.Write("Sent message to Nimbus using TCP, Tag: {0}, Status: {1}", Alarm.Fields[0], Alarm.Status);
 					}
 					catch (Exception Ex)
 					{
-						SysLog.Write("Failed to send Nimbus message, Tag: {0}, Status: {1}, Error: {2}", Alarm.T[0], Alarm.Status, Ex.Message);
+						SysLog.Write("Failed to send Nimbus message, Tag: {0}, Status: {1}, Error: {2}", Alarm.Fields[0], Alarm.Status, Ex.Message);
 						return;
 					} 
 					break;
@@ -597,11 +597,11 @@ namespace nsWF2Nimbus
 						StreamWriter SW = new StreamWriter(sGenericFile, true, System.Text.Encoding.Default);
 						SW.WriteLine(sMessage);
 						SW.Close();
-						SysLog.Write("Wrote message to Nimbus using Generic File, Tag: {0}, Status: {1}", Alarm.T[0], Alarm.Status);
+						SysLog.Write("Wrote message to Nimbus using Generic File, Tag: {0}, Status: {1}", Alarm.Fields[0], Alarm.Status);
 					}
 					catch(Exception Ex)
 					{
-						SysLog.Write("Failed to create Nimbus Generic File, Tag: {0}, Status: {1}, Error: {2}", Alarm.T[0], Alarm.Status, Ex.Message);
+						SysLog.Write("Failed to create Nimbus Generic File, Tag: {0}, Status: {1}, Error: {2}", Alarm.Fields[0], Alarm.Status, Ex.Message);
 						return;
 					} 
 					break;
@@ -613,12 +613,12 @@ namespace nsWF2Nimbus
 						// Make Win32 call to Nimbus framework
 						sMessage = "TA:" + sMessage + "|57";
 						SetCommandEntryNimbus2(sMessage, 0);
-						SysLog.Write("Send message to Nimbus 2 using DLL call, Tag: {0}, Status: {1}", Alarm.T[0], Alarm.Status);
+						SysLog.Write("Send message to Nimbus 2 using DLL call, Tag: {0}, Status: {1}", Alarm.Fields[0], Alarm.Status);
 
 					}
 					catch(Exception Ex)
 					{
-						SysLog.Write("Failed to send event to Nimbus2.DLL, Tag: {0}, Status: {1}, Error: {2}", Alarm.T[0], Alarm.Status, Ex.Message);
+						SysLog.Write("Failed to send event to Nimbus2.DLL, Tag: {0}, Status: {1}, Error: {2}", Alarm.Fields[0], Alarm.Status, Ex.Message);
 						return;
 					} 			
 					break;
@@ -630,12 +630,12 @@ namespace nsWF2Nimbus
 						// Make Win32 call to Nimbus framework
 						sMessage = "TA:" + sMessage + "|57";
 						SetCommandEntryNimbus3(sMessage, 0);
-						SysLog.Write("Send message to Nimbus 3 using DLL call, Tag: {0}, Status: {1}", Alarm.T[0], Alarm.Status);
+						SysLog.Write("Send message to Nimbus 3 using DLL call, Tag: {0}, Status: {1}", Alarm.Fields[0], Alarm.Status);
 
 					}
 					catch(Exception Ex)
 					{
-						SysLog.Write("Failed to send event to Nimbus3.DLL, Tag: {0}, Status: {1}, Error: {2}", Alarm.T[0], Alarm.Status, Ex.Message);
+						SysLog.Write("Failed to send event to Nimbus3.DLL, Tag: {0}, Status: {1}, Error: {2}", Alarm.Fields[0], Alarm.Status, Ex.Message);
 						return;
 					} 			
 					break;
@@ -648,7 +648,7 @@ namespace nsWF2Nimbus
 
 	public class AlarmObject
 	{
-			public string[] T = new string[6];
+			public string[] Fields = new string[6];
 			public int Status;
 			public string DateAck;
 			public bool StillExist;
@@ -666,12 +666,12 @@ namespace nsWF2Nimbus
 						// what handles it.
 						if (sqlDataReader[WF2Nimbus.sField[iT]] != null) 
 						{
-							T[iT] = sqlDataReader[WF2Nimbus.sField[iT]].ToString();
+							Fields[iT] = sqlDataReader[WF2Nimbus.sField[iT]].ToString();
 						}
 					}
 					catch
 					{
-						T[iT] = "";
+						Fields[iT] = "";
 					}
 				}
 
