@@ -114,11 +114,11 @@ namespace nsWF2Nimbus
 
 
 
-		public override void Install(System.Collections.IDictionary stateServer)
+		public override void Install(System.Collections.IDictionary stateSaver)
 		{
             // The service registry key only exists after base.Install, so the description and
             // image path edits must follow it.
-            base.Install(stateServer);
+            base.Install(stateSaver);
 
 			// Modify description
 
@@ -176,7 +176,7 @@ namespace nsWF2Nimbus
 
 
 
-		public override void Uninstall(System.Collections.IDictionary stateServer)
+		public override void Uninstall(System.Collections.IDictionary savedState)
 		{
 			// Runs before base.Uninstall, which deletes the service and with it its registry key.
 			RegistryKey RegT = Registry.LocalMachine.OpenSubKey("System");
@@ -195,7 +195,7 @@ namespace nsWF2Nimbus
 			RegS.Close();
 			RegCCT.Close();
 			RegT.Close();
-			base.Uninstall(stateServer);
+			base.Uninstall(savedState);
 
 		}
 
