@@ -27,13 +27,12 @@ namespace nsWF2Nimbus
 			// If we are running as a Windows NT Service, we can't write to the console
 			// but WF2Nimbus will still write its status to disk
 
-			string strPre, strPost;
+			string strPre;
 
 			// Only the time is written to the file, since the file name already holds the date.
 			strPre = String.Format("{0:HH:mm:ss}", DateTime.Now) + " " ;
-			strPost = "";
 
-			string sText = strPre + strPost + String.Format(sFormat, pArg);
+			string sText = strPre + String.Format(sFormat, pArg);
 
 			// The file name changes at midnight, so entries roll over to a new daily file
 			// automatically.

@@ -89,8 +89,7 @@ namespace nsWF2Nimbus
 			// The 1024-character buffer limits each INI value; the result ends at the first NUL.
 			string sTemp = new string(' ', 1024);
 			GetPrivateProfileString(sCategory, sKey, sDefault, sTemp, 1024, sIniFile);
-			string sResult = sTemp.Split((char)0)[0];
-			return sResult;
+			return sTemp.Split('\0')[0];
 		}
 
 
@@ -463,7 +462,7 @@ namespace nsWF2Nimbus
 				}
 				catch(Exception Ex)
 				{
-					SysLog.Write(Ex.Message.ToString());
+					SysLog.Write(Ex.Message);
 				}
 			}
 
